@@ -7,46 +7,46 @@ using Xunit;
 
 namespace updater.Tests
 {
-    // Every test runs the built updater in a fresh folder with the stand-in of stubs/. All share the
-    // process name cpidMi, so they sit in one class, which xunit runs one test at a time.
+    // Each test runs the built updater in a fresh folder holding the stand-in of stubs/. All share the
+    // process name cpidMi, so they stay in one class, whose tests xunit runs one at a time.
     public class UpdaterTests
     {
         static readonly string Stub = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/cpidMi.exe"));
 
         static string NewApp()
         {
-            string dir = Path.Combine(Directory.CreateTempSubdirectory("updater").FullName, "app");
-            Directory.CreateDirectory(dir);
+            string dir = Directory.CreateTempSubdirectory("updater").CreateSubdirectory("app").FullName;
             File.Copy(Stub, Path.Combine(dir, "cpidMi.exe"));
             return dir;
         }
 
-        // Each entry is (name, text); every entry gets mode 0755, so a script in it can be started.
+        // Every entry gets mode 100755, so that a script in it can be started.
         static void WriteZip(string dir, params (string Name, string Text)[] entries)
         {
             using var zip = ZipFile.Open(Path.Combine(dir, "update.zip"), ZipArchiveMode.Create);
             foreach (var (name, text) in entries)
             {
                 var entry = zip.CreateEntry(name);
-                entry.ExternalAttributes = Convert.ToInt32("100755", 8) << 16;
+                entry.ExternalAttributes = 0x81ED << 16;
                 using var writer = new StreamWriter(entry.Open());
                 writer.Write(text);
             }
         }
 
-        static Process Start(string file, string dir, int seconds, params string[] args)
+        // Starts the stand-in (seconds: how long it runs), or the updater when file is null.
+        static Process Start(string dir, string? file = null, int seconds = 0)
         {
-            var info = new ProcessStartInfo(file, args) { WorkingDirectory = dir };
+            var info = new ProcessStartInfo(file ?? "dotnet", file == null ? Path.Combine(AppContext.BaseDirectory, "updater.dll") : "");
+            info.WorkingDirectory = dir;
             info.Environment["CPIDMI_SECONDS"] = seconds.ToString();
             return Process.Start(info)!;
         }
 
-        static Process StartUpdater(string dir) =>
-            Start("dotnet", dir, 0, Path.Combine(AppContext.BaseDirectory, "updater.dll"));
+        static void Finish(Process updater) => Assert.True(updater.WaitForExit(60000));
 
-        static void Finish(Process updater) => Assert.True(updater.WaitForExit(60000), "updater still running");
+        static string Read(string dir, string name) => File.ReadAllText(Path.Combine(dir, name));
 
-        // Waits briefly for the restarted stand-in to log its start.
+        // How many times cpidMi.exe started, after a short wait for the restarted stand-in's line.
         static int Starts(string dir, int expected)
         {
             string log = Path.Combine(dir, "cpidMi.log");
@@ -62,10 +62,10 @@ namespace updater.Tests
             File.WriteAllText(Path.Combine(dir, "app.cfg"), "old");
             WriteZip(dir, ("docs/", ""), ("docs/notes.txt", "notes"), ("app.cfg", "new"), ("cpidMi.exe", File.ReadAllText(Stub)));
 
-            Finish(StartUpdater(dir));
+            Finish(Start(dir));
 
-            Assert.Equal("notes", File.ReadAllText(Path.Combine(dir, "docs/notes.txt")));
-            Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "app.cfg")));
+            Assert.Equal("notes", Read(dir, "docs/notes.txt"));
+            Assert.Equal("new", Read(dir, "app.cfg"));
             Assert.False(File.Exists(Path.Combine(dir, "update.zip")));
             Assert.Equal(1, Starts(dir, 1));
         }
@@ -75,9 +75,9 @@ namespace updater.Tests
         {
             string dir = NewApp();
             WriteZip(dir, ("app.cfg", "new"));
-            using var app = Start(Path.Combine(dir, "cpidMi.exe"), dir, 4);
+            using var app = Start(dir, Path.Combine(dir, "cpidMi.exe"), 4);
             Thread.Sleep(500);
-            var updater = StartUpdater(dir);
+            var updater = Start(dir);
 
             Thread.Sleep(2000);
             Assert.False(updater.HasExited);
@@ -85,7 +85,7 @@ namespace updater.Tests
 
             Finish(updater);
             Assert.True(app.HasExited);
-            Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "app.cfg")));
+            Assert.Equal("new", Read(dir, "app.cfg"));
             Assert.Equal(2, Starts(dir, 2));
         }
 
@@ -94,16 +94,16 @@ namespace updater.Tests
         {
             string dir = NewApp();
             WriteZip(dir, ("app.cfg", "new"));
-            using var app = Start(Path.Combine(dir, "cpidMi.exe"), dir, 120);
+            using var app = Start(dir, Path.Combine(dir, "cpidMi.exe"), 120);
             try
             {
                 Thread.Sleep(500);
                 var clock = Stopwatch.StartNew();
-                Finish(StartUpdater(dir));
+                Finish(Start(dir));
 
                 Assert.True(app.HasExited);
                 Assert.InRange(clock.Elapsed.TotalSeconds, 19, 28);
-                Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "app.cfg")));
+                Assert.Equal("new", Read(dir, "app.cfg"));
                 Assert.Equal(2, Starts(dir, 2));
             }
             finally
@@ -116,12 +116,12 @@ namespace updater.Tests
         public void FailedUpdateStillRestartsApplication()
         {
             string missing = NewApp();
-            Finish(StartUpdater(missing));
+            Finish(Start(missing));
             Assert.Equal(1, Starts(missing, 1));
 
             string escaping = NewApp();
             WriteZip(escaping, ("../outside.txt", "x"));
-            Finish(StartUpdater(escaping));
+            Finish(Start(escaping));
             Assert.False(File.Exists(Path.Combine(escaping, "../outside.txt")));
             Assert.True(File.Exists(Path.Combine(escaping, "update.zip")));
             Assert.Equal(1, Starts(escaping, 1));
