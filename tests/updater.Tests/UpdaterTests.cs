@@ -33,13 +33,21 @@ namespace updater.Tests
             }
         }
 
-        // Starts the stand-in (seconds: how long it runs), or the updater when file is null.
-        static Process Start(string dir, string? file = null, int seconds = 0)
+        static Process Start(string dir, string file, string args, int seconds)
         {
-            var info = new ProcessStartInfo(file ?? "dotnet", file == null ? Path.Combine(AppContext.BaseDirectory, "updater.dll") : "");
-            info.WorkingDirectory = dir;
+            var info = new ProcessStartInfo(file, args) { WorkingDirectory = dir };
             info.Environment["CPIDMI_SECONDS"] = seconds.ToString();
             return Process.Start(info)!;
+        }
+
+        static Process StartUpdater(string dir) => Start(dir, "dotnet", Path.Combine(AppContext.BaseDirectory, "updater.dll"), 0);
+
+        // Starts the stand-in for the given seconds and gives it time to take the name cpidMi.
+        static Process StartApp(string dir, int seconds)
+        {
+            var app = Start(dir, Path.Combine(dir, "cpidMi.exe"), "", seconds);
+            Thread.Sleep(500);
+            return app;
         }
 
         static void Finish(Process updater) => Assert.True(updater.WaitForExit(60000));
@@ -62,7 +70,7 @@ namespace updater.Tests
             File.WriteAllText(Path.Combine(dir, "app.cfg"), "old");
             WriteZip(dir, ("docs/", ""), ("docs/notes.txt", "notes"), ("app.cfg", "new"), ("cpidMi.exe", File.ReadAllText(Stub)));
 
-            Finish(Start(dir));
+            Finish(StartUpdater(dir));
 
             Assert.Equal("notes", Read(dir, "docs/notes.txt"));
             Assert.Equal("new", Read(dir, "app.cfg"));
@@ -75,9 +83,8 @@ namespace updater.Tests
         {
             string dir = NewApp();
             WriteZip(dir, ("app.cfg", "new"));
-            using var app = Start(dir, Path.Combine(dir, "cpidMi.exe"), 4);
-            Thread.Sleep(500);
-            var updater = Start(dir);
+            using var app = StartApp(dir, 4);
+            var updater = StartUpdater(dir);
 
             Thread.Sleep(2000);
             Assert.False(updater.HasExited);
@@ -94,12 +101,11 @@ namespace updater.Tests
         {
             string dir = NewApp();
             WriteZip(dir, ("app.cfg", "new"));
-            using var app = Start(dir, Path.Combine(dir, "cpidMi.exe"), 120);
+            using var app = StartApp(dir, 120);
             try
             {
-                Thread.Sleep(500);
                 var clock = Stopwatch.StartNew();
-                Finish(Start(dir));
+                Finish(StartUpdater(dir));
 
                 Assert.True(app.HasExited);
                 Assert.InRange(clock.Elapsed.TotalSeconds, 19, 28);
@@ -116,12 +122,12 @@ namespace updater.Tests
         public void FailedUpdateStillRestartsApplication()
         {
             string missing = NewApp();
-            Finish(Start(missing));
+            Finish(StartUpdater(missing));
             Assert.Equal(1, Starts(missing, 1));
 
             string escaping = NewApp();
             WriteZip(escaping, ("../outside.txt", "x"));
-            Finish(Start(escaping));
+            Finish(StartUpdater(escaping));
             Assert.False(File.Exists(Path.Combine(escaping, "../outside.txt")));
             Assert.True(File.Exists(Path.Combine(escaping, "update.zip")));
             Assert.Equal(1, Starts(escaping, 1));
