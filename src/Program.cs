@@ -22,8 +22,10 @@ namespace updater
             }
             catch (Exception ex)
             {
-                // Failures are swallowed so the application is restarted even if the update aborts
-                // partway through extraction.
+                // Failures are reported and end with exit code 1, and the application is still
+                // restarted even if the update aborts partway through extraction.
+                Console.Error.WriteLine("Update failed: " + ex.Message);
+                Environment.ExitCode = 1;
                 try
                 {
                     RestartApplication();

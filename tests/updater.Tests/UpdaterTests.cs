@@ -50,7 +50,11 @@ namespace updater.Tests
             return app;
         }
 
-        static void Finish(Process updater) => Assert.True(updater.WaitForExit(60000));
+        static int Finish(Process updater)
+        {
+            Assert.True(updater.WaitForExit(60000));
+            return updater.ExitCode;
+        }
 
         static string Read(string dir, string name) => File.ReadAllText(Path.Combine(dir, name));
 
@@ -122,12 +126,12 @@ namespace updater.Tests
         public void FailedUpdateStillRestartsApplication()
         {
             string missing = NewApp();
-            Finish(StartUpdater(missing));
+            Assert.Equal(1, Finish(StartUpdater(missing)));
             Assert.Equal(1, Starts(missing, 1));
 
             string escaping = NewApp();
             WriteZip(escaping, ("../outside.txt", "x"));
-            Finish(StartUpdater(escaping));
+            Assert.Equal(1, Finish(StartUpdater(escaping)));
             Assert.False(File.Exists(Path.Combine(escaping, "../outside.txt")));
             Assert.True(File.Exists(Path.Combine(escaping, "update.zip")));
             Assert.Equal(1, Starts(escaping, 1));
