@@ -128,7 +128,7 @@ namespace updater
                     File.Delete(UPDATE_ZIP);
                 }
             }
-            catch (Exception ex)
+            catch
             {
             }
         }
@@ -151,7 +151,7 @@ namespace updater
                     Process.Start(startInfo);
                 }
             }
-            catch (Exception ex)
+            catch
             {
                 
             }
